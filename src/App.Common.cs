@@ -123,7 +123,7 @@ namespace Frontend
     [DllImport("backend.dll", CharSet = CharSet.Ansi, BestFitMapping = false, CallingConvention = CallingConvention.StdCall)]
     private static extern void LogRaw(string message);
 
-    public static void Log(string message, [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0, [CallerMemberName] string memberName = "")
+    public static void Log(string message = "", [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0, [CallerMemberName] string memberName = "")
     {
       LogRaw($"{Path.GetFileName(filePath)} ({lineNumber}) {memberName} | {message}");
     }
@@ -367,9 +367,9 @@ namespace Frontend
       [Result.InternalError] = Tuple.Create(MessageBoxImage.Error, MakeErrMsgGenerator(Result.InternalError)),
     };
     private static Func<string> MakeInfMsgGenerator(Result result) => () => GetMessage(result);
-    private static Func<string> MakeErrMsgGenerator(Result result) => () => $"{GetMessage(result)}{Environment.NewLine}{Environment.NewLine}{Properties.Resources.AppErrorCode}: {(int)result}";
+    private static Func<string> MakeErrMsgGenerator(Result result) => () => $"{GetMessage(result)}{Environment.NewLine}{Environment.NewLine}{Frontend.Properties.Resources.AppErrorCode}: {(int)result}";
 
-    private static string GetMessage(Result result) => (string)typeof(Properties.Resources).GetProperty($"AppResult{result}", BindingFlags.Public | BindingFlags.Static).GetValue(null);
+    private static string GetMessage(Result result) => (string)typeof(Frontend.Properties.Resources).GetProperty($"AppResult{result}", BindingFlags.Public | BindingFlags.Static).GetValue(null);
 
     private static void CancelAllWork()
     {

@@ -59,6 +59,11 @@ namespace Frontend
       UICultureChanged?.Invoke(null, EventArgs.Empty);
     }
 
+    private void App_UICultureChanged(object sender, EventArgs e)
+    {
+      TaskbarIcon.RefreshMenuText();
+    }
+
     #endregion
   }
 }

@@ -23,6 +23,14 @@ namespace Frontend
     public byte[] Exponent { get; }
   }
 
+  public interface ISigningMechanism
+  {
+  }
+
+  public readonly struct Pkcs11V15Mechanism : ISigningMechanism
+  {
+  }
+
   public readonly struct Pkcs11PssMechanism : ISigningMechanism
   {
     public Pkcs11PssMechanism(string hash, string mgf, int saltLen)

@@ -127,7 +127,7 @@ namespace Frontend
             // below it, and a required update also disables the login form.
             if (_updateData.HasValue)
             {
-                if (_updateData.Value.Necessity != UpdateNecessity.NotNecessary)
+                if (_updateData.Value.Necessity != UpdateNecessity.Optional)
                 {
                     CenterContent.IsEnabled = false;
                 }
@@ -142,7 +142,7 @@ namespace Frontend
         /// With no update data, GetValueOrDefault yields a default Necessity; the panel is
         /// collapsed then, so the colour chosen does not matter.
         /// </summary>
-        public System.Windows.Media.Brush UpdatePanelBackground => (System.Windows.Media.Brush)Application.Current.Resources[_updateData.GetValueOrDefault().Necessity == UpdateNecessity.NotNecessary ? "colorLightYellow" : "colorLightRed"];
+        public System.Windows.Media.Brush UpdatePanelBackground => (System.Windows.Media.Brush)Application.Current.Resources[_updateData.GetValueOrDefault().Necessity == UpdateNecessity.Optional ? "colorLightYellow" : "colorLightRed"];
 
         protected override void View_WorkStarting(object sender, EventArgs e)
         {
@@ -268,7 +268,7 @@ namespace Frontend
             {
                 // The login form is re-enabled only when the update was optional; a required
                 // update keeps it locked.
-                if (_updateData.Value.Necessity == UpdateNecessity.NotNecessary && CenterContent != null)
+                if (_updateData.Value.Necessity == UpdateNecessity.Optional && CenterContent != null)
                 {
                     CenterContent.IsEnabled = true;
                 }
