@@ -62,6 +62,39 @@ namespace Frontend.Tests
         }
 
         [Fact]
+        public async Task DownloadSetup_FetchesTheSetupThatCheckVersionPointsAt()
+        {
+            var version = Version.Parse(App.Version);
+            var options = WebsignFixture.Options();
+            options.Latest = new Version(version.Major, version.Minor, version.Build, version.Revision + 1);
+            await _websign.Restart(options);
+            Uri setupUri = (await App.CheckVersion()).Value.SetupUri;
+
+            string served = Path.Combine(options.DataDir, "vTokenSetup.exe");
+            byte[] setup = { 0x4D, 0x5A, 1, 2, 3, 4, 5 };
+            File.WriteAllBytes(served, setup);
+            try
+            {
+                Assert.True(await Download(setupUri));
+                string downloaded = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                    App.Company, App.Product, "DownloadedSetup.exe");
+                Assert.Equal(setup, File.ReadAllBytes(downloaded));
+            }
+            finally
+            {
+                File.Delete(served);
+            }
+            Assert.False(await Download(setupUri));
+        }
+
+        private static Task<bool> Download(Uri setupUri)
+        {
+            var completed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            App.DownloadSetup(setupUri, completed.SetResult, _ => { });
+            return completed.Task;
+        }
+
+        [Fact]
         public async Task OAuth2Login_GivesATokenForGoodCredentialsOnly()
         {
             var good = await new OAuth2Client().Authenticate("user", "password");

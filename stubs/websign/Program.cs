@@ -2,7 +2,8 @@
  * Stand-in for the WebSign signing service, for running and testing vToken on one machine. It is
  * not the real service: it serves, over https on localhost, what vToken calls.
  *  - assets/data/appConfig.json, and api/vToken/CheckVersion, which answers from the version in
- *    the client's User-Agent compared with --latest and --minimum.
+ *    the client's User-Agent compared with --latest and --minimum, and the setup that it points at:
+ *    download/vTokenSetup.exe from --data-dir (404 while that file is not there).
  *  - The OAuth2 implicit-grant pages: authorize, the login form, its post, and the redirect with
  *    the access token in the fragment. One user, --user and --password.
  *  - api/certificates/get with one self-signed RSA certificate, and the signing session: create,
@@ -142,6 +143,8 @@ namespace WebsignStub
                 ["webSignApiResourceId"] = _options.ResourceId.ToString(),
             }));
             _app.MapGet("/api/vToken/CheckVersion", Run(context => Task.FromResult(CheckVersion(context))));
+            _app.MapGet("/download/vTokenSetup.exe", () => File.Exists(SetupPath)
+                ? Results.File(SetupPath, "application/octet-stream") : Results.NotFound());
             _app.MapGet("/oauth2/authorize", Run(context => Task.FromResult(Authorize(context))));
             _app.MapGet("/account/login", Run(context => Task.FromResult(LoginPage(context, null))));
             _app.MapPost("/account/login", Run(Login));
@@ -165,6 +168,8 @@ namespace WebsignStub
             async context => await (await handler(context)).ExecuteAsync(context);
 
         private string RedirectUri => _root + "/signin-callback";
+
+        private string SetupPath => Path.Combine(_options.DataDir, "vTokenSetup.exe");
 
         private static IResult Json(JsonNode node, int status = 200) =>
             Results.Content(node.ToJsonString(), "application/json; charset=utf-8", Encoding.UTF8, status);
