@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 
@@ -21,9 +22,9 @@ public static class ObjectExtensions {
       // Format the property using the toString content and append it to the resulting string
       object? propertyValue = (property.GetValue(obj) ?? "[null]");
       string value;
-      if(propertyValue is object[] elements) {
+      if(propertyValue is Array elements) {
         // Arrays are joined inside one pair of quotes, e.g. {1, 2} prints as "1", "2".
-        value = string.Join("\", \"", elements);
+        value = string.Join("\", \"", elements.Cast<object>());
       }
       else {
         // Null values were replaced by the text [null] above, so this call never sees null.
