@@ -44,7 +44,7 @@ public class OAuth2Client
     /// </summary>
     public async Task<AuthenticateResult> Authenticate(string user, string pass)
     {
-        App.Log("call", "C:\\Jenkins2\\workspace\\RSS_Paperless_vToken_master\\app_frontend\\OAuth2Client.cs", 31, "Authenticate");
+        App.Log("call");
         try
         {
             // The redirect_uri is URL-encoded here, and ValidateAuthorizeURL compares against this
@@ -56,7 +56,7 @@ public class OAuth2Client
             // server's login page with a ReturnUrl that repeats these exact authorize parameters.
             if (httpResponseMessage == null || httpResponseMessage.StatusCode != HttpStatusCode.Found || httpResponseMessage.Headers == null || !ValidateExpectedRedirectUri(httpResponseMessage.Headers.Location))
             {
-                App.Log($"error initiating authorization - httpstatus={httpResponseMessage?.StatusCode},url={requestUri},redirect location={httpResponseMessage?.Headers?.Location}", "C:\\Jenkins2\\workspace\\RSS_Paperless_vToken_master\\app_frontend\\OAuth2Client.cs", 48, "Authenticate");
+                App.Log($"error initiating authorization - httpstatus={httpResponseMessage?.StatusCode},url={requestUri},redirect location={httpResponseMessage?.Headers?.Location}");
                 return new AuthenticateResult
                 {
                     Result = LoginResult.TechnicalError
@@ -67,7 +67,7 @@ public class OAuth2Client
             var httpResponseMessage2 = await App.HttpClient.SendAsync(httpRequestMessage2, HttpCompletionOption.ResponseContentRead, App.CancellationToken);
             if (httpResponseMessage2 == null || httpResponseMessage2.StatusCode != HttpStatusCode.OK)
             {
-                App.Log($"error loading login page - httpstatus={httpResponseMessage2?.StatusCode},url={httpResponseMessage.Headers.Location}", "C:\\Jenkins2\\workspace\\RSS_Paperless_vToken_master\\app_frontend\\OAuth2Client.cs", 62, "Authenticate");
+                App.Log($"error loading login page - httpstatus={httpResponseMessage2?.StatusCode},url={httpResponseMessage.Headers.Location}");
                 return new AuthenticateResult
                 {
                     Result = LoginResult.TechnicalError
@@ -103,7 +103,7 @@ public class OAuth2Client
             // so it is treated as rejected credentials.
             if (httpResponseMessage3 != null && httpResponseMessage3.StatusCode == HttpStatusCode.OK && httpResponseMessage3.Headers.Location == null)
             {
-                App.Log("error invalid credentials", "C:\\Jenkins2\\workspace\\RSS_Paperless_vToken_master\\app_frontend\\OAuth2Client.cs", 95, "Authenticate");
+                App.Log("error invalid credentials");
                 return new AuthenticateResult
                 {
                     Result = LoginResult.InvalidCredentials
@@ -122,21 +122,21 @@ public class OAuth2Client
                 // configured redirect URI's scheme and authority.
                 if (httpResponseMessage4 == null || httpResponseMessage4.StatusCode != HttpStatusCode.Found || !TryParseReturnLocationWithToken(httpResponseMessage4.Headers.Location, out var jwtToken))
                 {
-                    App.Log($"error retrieving jwt token - httpstatus={httpResponseMessage4?.StatusCode}", "C:\\Jenkins2\\workspace\\RSS_Paperless_vToken_master\\app_frontend\\OAuth2Client.cs", 126, "Authenticate");
+                    App.Log($"error retrieving jwt token - httpstatus={httpResponseMessage4?.StatusCode}");
                     return new AuthenticateResult
                     {
                         Result = LoginResult.TechnicalError
                     };
                 }
 
-                App.Log("login successful", "C:\\Jenkins2\\workspace\\RSS_Paperless_vToken_master\\app_frontend\\OAuth2Client.cs", 130, "Authenticate");
+                App.Log("login successful");
                 return new AuthenticateResult
                 {
                     Result = LoginResult.Success, JWTToken = jwtToken
                 };
             }
 
-            App.Log($"error invalid response - httpstatus={httpResponseMessage3?.StatusCode},setCookieHeaderCount={httpResponseMessage3?.Headers?.Count((a) => a.Key == "Set-Cookie")},setCookieHeaderValueCount={httpResponseMessage3?.Headers?.Where((a) => a.Key == "Set-Cookie")!.SelectMany((a) => a.Value)!.Count()},aspnetCookieCount={httpResponseMessage3?.Headers?.Where((a) => a.Key == "Set-Cookie")!.SelectMany((a) => a.Value)!.Count((a) => a?.StartsWith(".AspNet.Client") ?? false)},redirectUrl={httpResponseMessage3?.Headers?.Location?.OriginalString}", "C:\\Jenkins2\\workspace\\RSS_Paperless_vToken_master\\app_frontend\\OAuth2Client.cs", 110, "Authenticate");
+            App.Log($"error invalid response - httpstatus={httpResponseMessage3?.StatusCode},setCookieHeaderCount={httpResponseMessage3?.Headers?.Count((a) => a.Key == "Set-Cookie")},setCookieHeaderValueCount={httpResponseMessage3?.Headers?.Where((a) => a.Key == "Set-Cookie")!.SelectMany((a) => a.Value)!.Count()},aspnetCookieCount={httpResponseMessage3?.Headers?.Where((a) => a.Key == "Set-Cookie")!.SelectMany((a) => a.Value)!.Count((a) => a?.StartsWith(".AspNet.Client") ?? false)},redirectUrl={httpResponseMessage3?.Headers?.Location?.OriginalString}");
             return new AuthenticateResult
             {
                 Result = LoginResult.TechnicalError
@@ -144,7 +144,7 @@ public class OAuth2Client
         }
         catch (Exception ex)
         {
-            App.Log(ex, "C:\\Jenkins2\\workspace\\RSS_Paperless_vToken_master\\app_frontend\\OAuth2Client.cs", 140, "Authenticate");
+            App.Log(ex);
             return new AuthenticateResult
             {
                 Result = LoginResult.TechnicalError
@@ -172,14 +172,14 @@ public class OAuth2Client
         var htmlNode = htmlDocument.DocumentNode.Descendants("form").SingleOrDefault();
         if (htmlNode == null)
         {
-            App.Log("error form element not found", "C:\\Jenkins2\\workspace\\RSS_Paperless_vToken_master\\app_frontend\\OAuth2Client.cs", 161, "TryParseLoginPage");
+            App.Log("error form element not found");
             return false;
         }
 
         var htmlAttribute = htmlNode.Attributes.SingleOrDefault((a) => a.Name == "action");
         if (htmlAttribute == null || !ValidateExpectedFormAction(htmlAttribute.Value))
         {
-            App.Log("error invalid form action attribute", "C:\\Jenkins2\\workspace\\RSS_Paperless_vToken_master\\app_frontend\\OAuth2Client.cs", 169, "TryParseLoginPage");
+            App.Log("error invalid form action attribute");
             return false;
         }
 
@@ -187,7 +187,7 @@ public class OAuth2Client
         // Compared case-sensitively, so a page declaring method="POST" is rejected.
         if (htmlAttribute2 == null || htmlAttribute2.Value != "post")
         {
-            App.Log("error invalid form method attribute", "C:\\Jenkins2\\workspace\\RSS_Paperless_vToken_master\\app_frontend\\OAuth2Client.cs", 176, "TryParseLoginPage");
+            App.Log("error invalid form method attribute");
             return false;
         }
 
@@ -196,14 +196,14 @@ public class OAuth2Client
         var htmlNode2 = htmlNode.Descendants("input").SingleOrDefault((a) => a.Attributes.SingleOrDefault((b) => b.Name == "name" && b.Value == "__RequestVerificationToken") != null);
         if (htmlNode2 == null)
         {
-            App.Log("error invalid csrf token hidden input", "C:\\Jenkins2\\workspace\\RSS_Paperless_vToken_master\\app_frontend\\OAuth2Client.cs", 183, "TryParseLoginPage");
+            App.Log("error invalid csrf token hidden input");
             return false;
         }
 
         var htmlAttribute3 = htmlNode2.Attributes.SingleOrDefault((a) => a.Name == "value");
         if (htmlAttribute3 == null || string.IsNullOrWhiteSpace(htmlAttribute3.Value))
         {
-            App.Log("error invalid csrf token value", "C:\\Jenkins2\\workspace\\RSS_Paperless_vToken_master\\app_frontend\\OAuth2Client.cs", 190, "TryParseLoginPage");
+            App.Log("error invalid csrf token value");
             return false;
         }
 
