@@ -50,33 +50,33 @@ public class OAuth2Client
             // The redirect_uri is URL-encoded here, and ValidateAuthorizeURL compares against this
             // same encoded form. The two encodings must stay identical.
             var requestUri = new Uri($"{_authorizationServerUrl}{_authorizeEndpointPath}?client_id={_clientId}&response_type=token&redirect_uri={WebUtility.UrlEncode(_redirectUri)}&resource={_webSignApiResourceId}");
-            var httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, requestUri);
-            var httpResponseMessage = await App.HttpClient.SendAsync(httpRequestMessage, HttpCompletionOption.ResponseContentRead, App.CancellationToken);
+            var authorizeRequest = new HttpRequestMessage(HttpMethod.Get, requestUri);
+            var authorizeResponse = await App.HttpClient.SendAsync(authorizeRequest, HttpCompletionOption.ResponseContentRead, App.CancellationToken);
             // The server must answer with the 302 itself, and its Location must point at this
             // server's login page with a ReturnUrl that repeats these exact authorize parameters.
-            if (httpResponseMessage == null || httpResponseMessage.StatusCode != HttpStatusCode.Found || httpResponseMessage.Headers == null || !ValidateExpectedRedirectUri(httpResponseMessage.Headers.Location))
+            if (authorizeResponse == null || authorizeResponse.StatusCode != HttpStatusCode.Found || authorizeResponse.Headers == null || !ValidateExpectedRedirectUri(authorizeResponse.Headers.Location))
             {
-                App.Log($"error initiating authorization - httpstatus={httpResponseMessage?.StatusCode},url={requestUri},redirect location={httpResponseMessage?.Headers?.Location}");
+                App.Log($"error initiating authorization - httpstatus={authorizeResponse?.StatusCode},url={requestUri},redirect location={authorizeResponse?.Headers?.Location}");
                 return new AuthenticateResult
                 {
                     Result = LoginResult.TechnicalError
                 };
             }
 
-            var httpRequestMessage2 = new HttpRequestMessage(HttpMethod.Get, httpResponseMessage.Headers.Location);
-            var httpResponseMessage2 = await App.HttpClient.SendAsync(httpRequestMessage2, HttpCompletionOption.ResponseContentRead, App.CancellationToken);
-            if (httpResponseMessage2 == null || httpResponseMessage2.StatusCode != HttpStatusCode.OK)
+            var loginPageRequest = new HttpRequestMessage(HttpMethod.Get, authorizeResponse.Headers.Location);
+            var loginPageResponse = await App.HttpClient.SendAsync(loginPageRequest, HttpCompletionOption.ResponseContentRead, App.CancellationToken);
+            if (loginPageResponse == null || loginPageResponse.StatusCode != HttpStatusCode.OK)
             {
-                App.Log($"error loading login page - httpstatus={httpResponseMessage2?.StatusCode},url={httpResponseMessage.Headers.Location}");
+                App.Log($"error loading login page - httpstatus={loginPageResponse?.StatusCode},url={authorizeResponse.Headers.Location}");
                 return new AuthenticateResult
                 {
                     Result = LoginResult.TechnicalError
                 };
             }
 
-            var str = await httpResponseMessage2.Content.ReadAsStringAsync();
+            var loginPageHtml = await loginPageResponse.Content.ReadAsStringAsync();
             // On failure the parser has already logged which check on the page failed.
-            if (!TryParseLoginPage(str, out var formAction, out var csrfToken))
+            if (!TryParseLoginPage(loginPageHtml, out var formAction, out var csrfToken))
             {
                 return new AuthenticateResult
                 {
@@ -86,8 +86,8 @@ public class OAuth2Client
 
             // Keeps only the scheme, host and port of the configured server and drops any path.
             // The form action and the later Location are absolute paths appended to this.
-            var str2 = new Uri(_authorizationServerUrl).GetLeftPart(UriPartial.Authority);
-            var httpRequestMessage3 = new HttpRequestMessage(HttpMethod.Post, new Uri(str2 + formAction))
+            var serverAuthority = new Uri(_authorizationServerUrl).GetLeftPart(UriPartial.Authority);
+            var loginRequest = new HttpRequestMessage(HttpMethod.Post, new Uri(serverAuthority + formAction))
             {
                 Content = new FormUrlEncodedContent(new[]
                 {
@@ -98,10 +98,10 @@ public class OAuth2Client
                     new KeyValuePair<string, string>("Password", pass)
                 })
             };
-            var httpResponseMessage3 = await App.HttpClient.SendAsync(httpRequestMessage3, HttpCompletionOption.ResponseContentRead, App.CancellationToken);
+            var loginResponse = await App.HttpClient.SendAsync(loginRequest, HttpCompletionOption.ResponseContentRead, App.CancellationToken);
             // A 200 with no Location means the login page was shown again rather than redirecting,
             // so it is treated as rejected credentials.
-            if (httpResponseMessage3 != null && httpResponseMessage3.StatusCode == HttpStatusCode.OK && httpResponseMessage3.Headers.Location == null)
+            if (loginResponse != null && loginResponse.StatusCode == HttpStatusCode.OK && loginResponse.Headers.Location == null)
             {
                 App.Log("error invalid credentials");
                 return new AuthenticateResult
@@ -113,16 +113,16 @@ public class OAuth2Client
             // Success requires a 302, exactly one Set-Cookie header holding exactly one value that
             // starts with ".AspNet.Client", and a Location that is again the expected authorize
             // URL. Anything else falls through to TechnicalError.
-            if (httpResponseMessage3 != null && httpResponseMessage3.StatusCode == HttpStatusCode.Found && (httpResponseMessage3.Headers?.Count((a) => a.Key == "Set-Cookie") ?? 0) == 1 && httpResponseMessage3.Headers.First((a) => a.Key == "Set-Cookie").Value.Count() == 1 && httpResponseMessage3.Headers.First((a) => a.Key == "Set-Cookie").Value.First()
-                .StartsWith(".AspNet.Client") && ValidateAuthorizeURL(httpResponseMessage3.Headers.Location.OriginalString))
+            if (loginResponse != null && loginResponse.StatusCode == HttpStatusCode.Found && (loginResponse.Headers?.Count((a) => a.Key == "Set-Cookie") ?? 0) == 1 && loginResponse.Headers.First((a) => a.Key == "Set-Cookie").Value.Count() == 1 && loginResponse.Headers.First((a) => a.Key == "Set-Cookie").Value.First()
+                .StartsWith(".AspNet.Client") && ValidateAuthorizeURL(loginResponse.Headers.Location.OriginalString))
             {
-                var httpRequestMessage4 = new HttpRequestMessage(HttpMethod.Get, new Uri(str2 + httpResponseMessage3.Headers.Location));
-                var httpResponseMessage4 = await App.HttpClient.SendAsync(httpRequestMessage4, HttpCompletionOption.ResponseContentRead, App.CancellationToken);
+                var tokenRequest = new HttpRequestMessage(HttpMethod.Get, new Uri(serverAuthority + loginResponse.Headers.Location));
+                var tokenResponse = await App.HttpClient.SendAsync(tokenRequest, HttpCompletionOption.ResponseContentRead, App.CancellationToken);
                 // This last 302 must carry the token in the fragment of a Location on the
                 // configured redirect URI's scheme and authority.
-                if (httpResponseMessage4 == null || httpResponseMessage4.StatusCode != HttpStatusCode.Found || !TryParseReturnLocationWithToken(httpResponseMessage4.Headers.Location, out var jwtToken))
+                if (tokenResponse == null || tokenResponse.StatusCode != HttpStatusCode.Found || !TryParseReturnLocationWithToken(tokenResponse.Headers.Location, out var jwtToken))
                 {
-                    App.Log($"error retrieving jwt token - httpstatus={httpResponseMessage4?.StatusCode}");
+                    App.Log($"error retrieving jwt token - httpstatus={tokenResponse?.StatusCode}");
                     return new AuthenticateResult
                     {
                         Result = LoginResult.TechnicalError
@@ -136,7 +136,7 @@ public class OAuth2Client
                 };
             }
 
-            App.Log($"error invalid response - httpstatus={httpResponseMessage3?.StatusCode},setCookieHeaderCount={httpResponseMessage3?.Headers?.Count((a) => a.Key == "Set-Cookie")},setCookieHeaderValueCount={httpResponseMessage3?.Headers?.Where((a) => a.Key == "Set-Cookie")!.SelectMany((a) => a.Value)!.Count()},aspnetCookieCount={httpResponseMessage3?.Headers?.Where((a) => a.Key == "Set-Cookie")!.SelectMany((a) => a.Value)!.Count((a) => a?.StartsWith(".AspNet.Client") ?? false)},redirectUrl={httpResponseMessage3?.Headers?.Location?.OriginalString}");
+            App.Log($"error invalid response - httpstatus={loginResponse?.StatusCode},setCookieHeaderCount={loginResponse?.Headers?.Count((a) => a.Key == "Set-Cookie")},setCookieHeaderValueCount={loginResponse?.Headers?.Where((a) => a.Key == "Set-Cookie")!.SelectMany((a) => a.Value)!.Count()},aspnetCookieCount={loginResponse?.Headers?.Where((a) => a.Key == "Set-Cookie")!.SelectMany((a) => a.Value)!.Count((a) => a?.StartsWith(".AspNet.Client") ?? false)},redirectUrl={loginResponse?.Headers?.Location?.OriginalString}");
             return new AuthenticateResult
             {
                 Result = LoginResult.TechnicalError
@@ -169,23 +169,23 @@ public class OAuth2Client
         htmlDocument.LoadHtml(html);
         // SingleOrDefault throws when the page has more than one form. Authenticate catches that
         // and turns it into TechnicalError.
-        var htmlNode = htmlDocument.DocumentNode.Descendants("form").SingleOrDefault();
-        if (htmlNode == null)
+        var form = htmlDocument.DocumentNode.Descendants("form").SingleOrDefault();
+        if (form == null)
         {
             App.Log("error form element not found");
             return false;
         }
 
-        var htmlAttribute = htmlNode.Attributes.SingleOrDefault((a) => a.Name == "action");
-        if (htmlAttribute == null || !ValidateExpectedFormAction(htmlAttribute.Value))
+        var actionAttribute = form.Attributes.SingleOrDefault((a) => a.Name == "action");
+        if (actionAttribute == null || !ValidateExpectedFormAction(actionAttribute.Value))
         {
             App.Log("error invalid form action attribute");
             return false;
         }
 
-        var htmlAttribute2 = htmlNode.Attributes.SingleOrDefault((a) => a.Name == "method");
+        var methodAttribute = form.Attributes.SingleOrDefault((a) => a.Name == "method");
         // Compared case-sensitively, so a page declaring method="POST" is rejected.
-        if (htmlAttribute2 == null || htmlAttribute2.Value != "post")
+        if (methodAttribute == null || methodAttribute.Value != "post")
         {
             App.Log("error invalid form method attribute");
             return false;
@@ -193,22 +193,22 @@ public class OAuth2Client
 
         // Exactly one input named __RequestVerificationToken may exist. A second one throws
         // instead of being skipped.
-        var htmlNode2 = htmlNode.Descendants("input").SingleOrDefault((a) => a.Attributes.SingleOrDefault((b) => b.Name == "name" && b.Value == "__RequestVerificationToken") != null);
-        if (htmlNode2 == null)
+        var csrfInput = form.Descendants("input").SingleOrDefault((a) => a.Attributes.SingleOrDefault((b) => b.Name == "name" && b.Value == "__RequestVerificationToken") != null);
+        if (csrfInput == null)
         {
             App.Log("error invalid csrf token hidden input");
             return false;
         }
 
-        var htmlAttribute3 = htmlNode2.Attributes.SingleOrDefault((a) => a.Name == "value");
-        if (htmlAttribute3 == null || string.IsNullOrWhiteSpace(htmlAttribute3.Value))
+        var csrfValueAttribute = csrfInput.Attributes.SingleOrDefault((a) => a.Name == "value");
+        if (csrfValueAttribute == null || string.IsNullOrWhiteSpace(csrfValueAttribute.Value))
         {
             App.Log("error invalid csrf token value");
             return false;
         }
 
-        csrfToken = htmlAttribute3.Value;
-        formAction = htmlAttribute.Value;
+        csrfToken = csrfValueAttribute.Value;
+        formAction = actionAttribute.Value;
         return true;
     }
 
@@ -227,26 +227,26 @@ public class OAuth2Client
         }
 
         // The action must contain exactly one '?': the login path followed by its query.
-        var array = action.Split('?');
-        if (array.Length != 2)
+        var pathAndQuery = action.Split('?');
+        if (pathAndQuery.Length != 2)
         {
             return false;
         }
 
-        return ValidateAccountLoginPath(array[0]) && ValidateAccountLoginQuery(array[1]);
+        return ValidateAccountLoginPath(pathAndQuery[0]) && ValidateAccountLoginQuery(pathAndQuery[1]);
     }
 
     private bool ValidateAccountLoginPageSchemeHostPort(Uri uri)
     {
-        var uri2 = new Uri(_authorizationServerUrl + _accountLoginPath);
-        return uri != null && string.Equals(uri.Scheme, uri2.Scheme, StringComparison.InvariantCultureIgnoreCase) && string.Equals(uri.Authority, uri2.Authority, StringComparison.InvariantCultureIgnoreCase);
+        var loginPageUri = new Uri(_authorizationServerUrl + _accountLoginPath);
+        return uri != null && string.Equals(uri.Scheme, loginPageUri.Scheme, StringComparison.InvariantCultureIgnoreCase) && string.Equals(uri.Authority, loginPageUri.Authority, StringComparison.InvariantCultureIgnoreCase);
     }
 
     private bool ValidateAccountLoginPath(string path)
     {
         // The path comparison is case-insensitive, unlike the one in ValidateAuthorizeURL.
-        var uri = new Uri(_authorizationServerUrl + _accountLoginPath);
-        return string.Equals(path, uri.AbsolutePath, StringComparison.InvariantCultureIgnoreCase);
+        var loginPageUri = new Uri(_authorizationServerUrl + _accountLoginPath);
+        return string.Equals(path, loginPageUri.AbsolutePath, StringComparison.InvariantCultureIgnoreCase);
     }
 
     private bool ValidateAccountLoginQuery(string query)
@@ -263,130 +263,125 @@ public class OAuth2Client
 
         // The query must be exactly one ReturnUrl=value pair. Any '&'-joined extra parameter
         // changes the '=' count and fails here.
-        var array = query.Split('=');
-        if (array.Length != 2 || array[0] != "ReturnUrl")
+        var pair = query.Split('=');
+        if (pair.Length != 2 || pair[0] != "ReturnUrl")
         {
             return false;
         }
 
-        var text = array[1];
-        if (string.IsNullOrWhiteSpace(text))
+        var returnUrl = pair[1];
+        if (string.IsNullOrWhiteSpace(returnUrl))
         {
             return false;
         }
 
         // The value is decoded once before being checked as an authorize URL.
-        var url = WebUtility.UrlDecode(text);
+        var url = WebUtility.UrlDecode(returnUrl);
         return ValidateAuthorizeURL(url);
     }
 
     private bool ValidateAuthorizeURL(string url)
     {
-        var array = url.Split('?');
-        var uri = new Uri(_authorizationServerUrl + _authorizeEndpointPath);
+        var pathAndQuery = url.Split('?');
+        var authorizeUri = new Uri(_authorizationServerUrl + _authorizeEndpointPath);
         // Only a path is accepted, compared case-sensitively. An absolute URL with a host fails
         // because its text before '?' is not the bare path.
-        if (array.Length != 2 || array[0] != uri.AbsolutePath)
+        if (pathAndQuery.Length != 2 || pathAndQuery[0] != authorizeUri.AbsolutePath)
         {
             return false;
         }
 
-        var array2 = array[1].Split('&');
+        var parameters = pathAndQuery[1].Split('&');
         // Exactly four parameters are allowed. An unknown key still counts toward the four, so one
         // required key is then missing and the result is false.
-        if (array2.Length != 4)
+        if (parameters.Length != 4)
         {
             return false;
         }
 
-        var flag = false;
-        var flag2 = false;
-        var flag3 = false;
-        var flag4 = false;
-        foreach (var text in array2)
+        var clientIdValid = false;
+        var responseTypeValid = false;
+        var redirectUriValid = false;
+        var resourceValid = false;
+        foreach (var parameter in parameters)
         {
-            // A pair without '=' makes array3[1] throw, which Authenticate catches. If a value
+            // A pair without '=' makes the [1] index throw, which Authenticate catches. If a value
             // contains a second '=', only the text up to it is checked.
-            var text2 = text.Split('=')[0];
-            var array3 = text.Split('=');
-            var text3 = array3[1];
-            if (string.IsNullOrWhiteSpace(text2) || string.IsNullOrWhiteSpace(text3))
+            var key = parameter.Split('=')[0];
+            var value = parameter.Split('=')[1];
+            if (string.IsNullOrWhiteSpace(key) || string.IsNullOrWhiteSpace(value))
             {
                 return false;
             }
 
-            switch (text2)
+            switch (key)
             {
                 case "client_id":
-                    Guid result;
                     // A repeated key overwrites its flag, so the last occurrence decides.
-                    flag = Guid.TryParse(text3, out result) && result == _clientId;
+                    clientIdValid = Guid.TryParse(value, out var clientId) && clientId == _clientId;
                     break;
                 case "response_type":
-                    flag2 = text3 == "token";
+                    responseTypeValid = value == "token";
                     break;
                 case "redirect_uri":
                     // The value is compared still encoded against the encoded configured redirect
                     // URI.
-                    flag3 = text3 == WebUtility.UrlEncode(_redirectUri);
+                    redirectUriValid = value == WebUtility.UrlEncode(_redirectUri);
                     break;
                 case "resource":
-                    Guid result2;
-                    flag4 = Guid.TryParse(text3, out result2) && result2 == _webSignApiResourceId;
+                    resourceValid = Guid.TryParse(value, out var resourceId) && resourceId == _webSignApiResourceId;
                     break;
                 default:
                     break;
             }
         }
 
-        return flag && flag2 && flag3 && flag4;
+        return clientIdValid && responseTypeValid && redirectUriValid && resourceValid;
     }
 
     private bool TryParseReturnLocationWithToken(Uri? uri, out string jwtToken)
     {
         jwtToken = null;
-        var uri2 = new Uri(_redirectUri);
+        var redirectUri = new Uri(_redirectUri);
         // Only the scheme and authority are compared with the configured redirect URI. The path
         // and query are not checked.
-        if (uri == null || string.IsNullOrEmpty(uri.Fragment) || !string.Equals(uri.Scheme, uri2.Scheme, StringComparison.InvariantCultureIgnoreCase) || !string.Equals(uri.Authority, uri2.Authority, StringComparison.InvariantCultureIgnoreCase))
+        if (uri == null || string.IsNullOrEmpty(uri.Fragment) || !string.Equals(uri.Scheme, redirectUri.Scheme, StringComparison.InvariantCultureIgnoreCase) || !string.Equals(uri.Authority, redirectUri.Authority, StringComparison.InvariantCultureIgnoreCase))
         {
             return false;
         }
 
         // Drops the leading '#' that Uri.Fragment includes.
-        var array = uri.Fragment.Remove(0, 1).Split('&');
-        var flag = false;
-        var flag2 = false;
-        var flag3 = false;
-        string? text = null;
-        foreach (var text2 in array)
+        var parameters = uri.Fragment.Remove(0, 1).Split('&');
+        var accessTokenValid = false;
+        var tokenTypeValid = false;
+        var expiresInValid = false;
+        string? accessToken = null;
+        foreach (var parameter in parameters)
         {
-            var text3 = text2.Split('=')[0];
-            var array2 = text2.Split('=');
-            var text4 = array2[1];
-            if (string.IsNullOrWhiteSpace(text3) || string.IsNullOrWhiteSpace(text4))
+            var key = parameter.Split('=')[0];
+            var value = parameter.Split('=')[1];
+            if (string.IsNullOrWhiteSpace(key) || string.IsNullOrWhiteSpace(value))
             {
                 return false;
             }
 
-            switch (text3)
+            switch (key)
             {
                 case "access_token":
                     // The earlier whitespace check already excludes an empty value. If
                     // access_token repeats, the last value is returned.
-                    flag = text4 != string.Empty;
-                    text = text4;
+                    accessTokenValid = value != string.Empty;
+                    accessToken = value;
                     break;
                 case "token_type":
                     // Lowercase only, so "Bearer" fails.
-                    flag2 = text4 == "bearer";
+                    tokenTypeValid = value == "bearer";
                     break;
                 case "expires_in":
-                    if (!string.IsNullOrEmpty(text4))
+                    if (!string.IsNullOrEmpty(value))
                     {
-                        int result;
                         // expires_in only has to parse as an int. Its value is not used.
-                        flag3 = int.TryParse(text4, out result);
+                        expiresInValid = int.TryParse(value, out _);
                     }
 
                     break;
@@ -397,9 +392,9 @@ public class OAuth2Client
 
         // All three of access_token, token_type and expires_in must be present and valid before
         // the token is handed out.
-        if (flag && flag2 && flag3)
+        if (accessTokenValid && tokenTypeValid && expiresInValid)
         {
-            jwtToken = text;
+            jwtToken = accessToken;
             return true;
         }
 
