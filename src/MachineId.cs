@@ -31,7 +31,7 @@ namespace Frontend
             {
                 App.Log(e);
 
-                return $"error {(byte)255} {e.GetType()}: {e.Message.Replace(SystemEnvironment.NewLine, "; ").Trim()}";
+                return $"error {ErrorCodeException.DefaultErrorCode} {e.GetType()}: {e.Message.Replace(SystemEnvironment.NewLine, "; ").Trim()}";
             }
         }
 
@@ -45,9 +45,9 @@ namespace Frontend
                     {
                         // Exactly one instance is required; zero gives code 1 and more than one
                         // gives code 2.
-                        if (!instancesEnumerator.MoveNext()) { throw new ErrorCodeException("No Win32_ComputerSystemProduct instances found.", (byte)1); }
+                        if (!instancesEnumerator.MoveNext()) { throw new ErrorCodeException("No Win32_ComputerSystemProduct instances found.", 1); }
                         var instanceValue = (string)instancesEnumerator.Current["UUID"];
-                        if (instancesEnumerator.MoveNext()) { throw new ErrorCodeException("More than one Win32_ComputerSystemProduct instance found.", (byte)2); }
+                        if (instancesEnumerator.MoveNext()) { throw new ErrorCodeException("More than one Win32_ComputerSystemProduct instance found.", 2); }
                         return instanceValue;
                     }
                 }
@@ -61,12 +61,12 @@ namespace Frontend
             var guid = Guid.ParseExact(guidStr, "D");
             // All-zero and all-ones UUIDs are rejected with codes 3 and 4, since they are not
             // usable as a machine identity.
-            if (guid == Guid.Empty) { throw new ErrorCodeException("GUID value is all zeros.", (byte)3); }
+            if (guid == Guid.Empty) { throw new ErrorCodeException("GUID value is all zeros.", 3); }
 
             // ToByteArray uses the mixed-endian Guid layout, so the hash depends on this byte
             // order and not on the text order.
             var guidBytes = guid.ToByteArray();
-            if (Array.TrueForAll(guidBytes, b => b == 0xFF)) { throw new ErrorCodeException("GUID value is all ones.", (byte)4); }
+            if (Array.TrueForAll(guidBytes, b => b == 0xFF)) { throw new ErrorCodeException("GUID value is all ones.", 4); }
 
             return guidBytes;
         }
