@@ -148,7 +148,7 @@ namespace Frontend {
             var jsonCertificateList = json["response"]["certificates"];
             // Select is lazy; parsing and key export run during ToArray, so a bad entry throws
             // there and nothing is cached.
-            var derCerts = jsonCertificateList.Select(jsonCert => {
+            var certificates = jsonCertificateList.Select(jsonCert => {
                 var der = Convert.FromBase64String((string)jsonCert["value"]);
                 byte[] publicExponent, modulus;
                 using (var x509 = new X509Certificate2(der)) {
@@ -165,7 +165,7 @@ namespace Frontend {
                 );
             });
 
-            return derCerts.ToArray();
+            return certificates.ToArray();
         }
 
         static async Task<string> WebsignCreateSession(bool closeConnection = false) {

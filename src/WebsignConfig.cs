@@ -35,10 +35,10 @@ namespace Frontend
 
             // OptIn means only members marked JsonProperty are read, and that attribute also lets
             // Json.NET use the private setters.
-            WebsignConfig obj = JsonConvert.DeserializeObject<WebsignConfig>(jsonString);
-            obj.ValidateApiUri();
+            WebsignConfig config = JsonConvert.DeserializeObject<WebsignConfig>(jsonString);
+            config.ValidateApiUri();
 
-            return obj;
+            return config;
         }
 
         private static Uri ConvertToRootUri(string uriString)
