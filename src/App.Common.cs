@@ -337,8 +337,7 @@ namespace Frontend
 
     public static void DeleteSetupFile()
     {
-      bool exists = File.Exists(SetupFile);
-      if (!exists) return;
+      if (!File.Exists(SetupFile)) return;
 
       Log("deleting setup file");
 

@@ -15,8 +15,8 @@ namespace Frontend
         {
             return input switch
             {
-                (UpdateStage.Downloading) => Properties.Resources.UpdateDownloading,
-                (UpdateStage.Launching) => Properties.Resources.UpdateLaunching,
+                UpdateStage.Downloading => Properties.Resources.UpdateDownloading,
+                UpdateStage.Launching => Properties.Resources.UpdateLaunching,
                 _ => string.Empty,
             };
         }
